@@ -241,7 +241,7 @@ namespace AOEMining
         {
             private static bool Prefix(MineRock5 __instance, HitData hit)
             {
-                if (_redistributingMineRock5 || !IsShiftHeld())
+                if (_redistributingMineRock5 || _redistributingMineRock || !IsShiftHeld())
                 {
                     return true;
                 }
@@ -271,7 +271,7 @@ namespace AOEMining
                 // total delivered stays the same as a single hit.
                 float share = hit.m_damage.m_pickaxe / targets.Count;
                 // This flag is set before the distributed Damage calls, because each of them
-                // re-enters this prefix. While it is true, those calls pass straight through
+                // re-enters a prefix. While it is true, both prefixes pass those calls straight through
                 // instead of splitting again. The finally block always clears it, even if a Damage
                 // call throws.
                 _redistributingMineRock5 = true;
@@ -317,7 +317,7 @@ namespace AOEMining
         {
             private static bool Prefix(MineRock __instance, HitData hit)
             {
-                if (_redistributingMineRock || !IsShiftHeld())
+                if (_redistributingMineRock || _redistributingMineRock5 || !IsShiftHeld())
                 {
                     return true;
                 }
